@@ -97,7 +97,7 @@ namespace FMActionLink.Kits
         {
             RecurseSubdirectories = true,
             IgnoreInaccessible = true,
-            AttributesToSkip = FileAttributes.None,
+            AttributesToSkip = default(FileAttributes),
         };
 
         // One pass over every config.xml in every graphics folder.

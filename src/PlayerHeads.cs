@@ -379,7 +379,7 @@ internal static class PlayerHeads
         }
     }
 
-    private static Dictionary<string, string> ReadConfig(string path)
+    internal static Dictionary<string, string> ReadConfig(string path)
     {
         Dictionary<string, string> values = [];
         if (!File.Exists(path))
