@@ -49,6 +49,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>Its memory is kept for the life of the process: nothing reads it after it is let go.</summary>
     public sealed class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
         private static readonly int Header = 4 * IntPtr.Size;
@@ -68,8 +69,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             new Span<byte>((void*)memory, size).Clear();
             return memory;
         }
-
-        ~Il2CppStructArray() => Marshal.FreeHGlobal(Pointer);
 
         public override int Length => length;
 

@@ -63,9 +63,9 @@ public class JobTests : PluginTest
         Assert.True(RunUntil(() => pictures[0].image is RenderTexture && pictures[1].image is RenderTexture));
         var home = (RenderTexture)pictures[0].image;
         Assert.Equal(("ActionLink kit 4001 home", 267, 320), (home.name, home.width, home.height));
-        var renders = home.Renders;
+        var repaints = pictures[0].Repaints;
         RunUntil(() => false, 1f);
-        Assert.InRange(home.Renders - renders, 29, 31);
+        Assert.Equal(30, pictures[0].Repaints - repaints);
         Assert.Equal("game kit Third", pictures[2].image.name);
         tile.style.display = DisplayStyle.None;
         Assert.True(RunUntil(() => pictures[0].image.name == "game kit Home" && pictures[1].image.name == "game kit Away"));

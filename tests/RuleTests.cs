@@ -230,10 +230,9 @@ public class RuleTests : PluginTest
             pictures.Add(picture);
         }
         Assert.True(RunUntil(() => pictures.All(p => p.resolvedStyle.backgroundImage.renderTexture != null)));
-        var home = pictures[0].resolvedStyle.backgroundImage.renderTexture;
-        var renders = home.Renders;
+        var repaints = pictures[0].Repaints;
         RunUntil(() => false, 1f);
-        Assert.InRange(home.Renders - renders, 14, 16);
+        Assert.InRange(pictures[0].Repaints - repaints, 14, 16);
         block.style.visibility = Visibility.Hidden;
         Assert.True(RunUntil(() => pictures[0].resolvedStyle.backgroundImage.texture?.name == "asf Home"));
     }
