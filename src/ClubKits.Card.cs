@@ -201,7 +201,7 @@ namespace FMActionLink.Kits
         /// added to the tile once per tile.</summary>
         private void AddControls(VisualElement tile)
         {
-            openButton = new Button { tooltip = Texts.Current.Title };
+            openButton = new Button();
             openButton.ClearClassList();
             openButton.style.position = Position.Absolute;
             openButton.style.top = 4;

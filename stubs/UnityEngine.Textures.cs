@@ -62,9 +62,6 @@ namespace UnityEngine
         public bool Create() => created = true;
         public bool IsCreated() => created && this != null;
 
-        /// <summary>Lets the texture go, as the engine does when it loses one.</summary>
-        public void Release() => created = false;
-
         public static RenderTexture GetTemporary(int width, int height, int depth = 0,
             RenderTextureFormat format = RenderTextureFormat.ARGB32, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {

@@ -270,6 +270,7 @@ namespace UnityEngine.UIElements
     {
         public UIDocument() => rootVisualElement = new VisualElement { name = "root", OwnPanel = new IPanel() };
         public VisualElement rootVisualElement { get; }
+        protected override void OnDestroy() => rootVisualElement.OwnPanel = null;
     }
 
     public static class RuntimePanelUtils

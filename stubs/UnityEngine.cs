@@ -244,8 +244,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => properties[property] = value;
         public void SetTexture(string property, Texture value) => properties[property] = value;
         public Color GetColor(string property) => properties.TryGetValue(property, out var v) && v is Color c ? c : default;
-        public float GetFloat(string property) => properties.TryGetValue(property, out var v) && v is float f ? f : 0f;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
