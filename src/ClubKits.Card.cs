@@ -23,7 +23,8 @@ namespace FMActionLink.Kits
 
         private void PlaceKits()
         {
-            var asf = look.Skin == AsfSkin;
+            // The "asf" skin, whose card is another tree.
+            var asf = StepsMotion;
             VisualElement tile = null, root = null;
             List<VisualElement> pictures = null;
             // The game's screens are the documents' roots; the first one showing the card wins.
@@ -143,8 +144,6 @@ namespace FMActionLink.Kits
             if (!AllKinds.Any(HasKit))
                 GameKits.Diagnose(club);
         }
-
-        private const string AsfSkin = "asf";
 
         /// <summary>The ASF card: the block named "kits frame", and beside each slot's text the
         /// largest element with a picture.</summary>
