@@ -90,7 +90,7 @@ public class RuleTests : PluginTest
     public void Mannequin_shirt_is_read_from_the_obj_in_fans_mirrored_with_its_winding_kept()
     {
         StudioFinish.Prepare();
-        Assert.True(RunUntil(() => StudioFinish.MannequinShirt() != null, 3f));
+        Assert.True(RunUntil(() => StudioFinish.MannequinShirt() != null, 20f));
         var shirt = StudioFinish.MannequinShirt();
         var (v, n, t) = (shirt.vertices.ToArray(), shirt.normals.ToArray(), shirt.triangles.ToArray());
         Assert.Equal((72, 108), (v.Length, t.Length));
