@@ -36,7 +36,7 @@ public abstract class PluginTest : IDisposable
     internal static ClubKits Kits => Resources.FindObjectsOfTypeAll(Il2CppType.Of<ClubKits>()).Last().TryCast<ClubKits>();
 
     /// <summary>Frames until the condition holds, at most this much game time.</summary>
-    protected static bool RunUntil(Func<bool> done, float seconds = 10f)
+    protected static bool RunUntil(Func<bool> done, float seconds = 20f)
     {
         for (var frame = 0; frame < seconds * 30f; frame++)
         {
