@@ -91,7 +91,8 @@ namespace FMActionLink.Kits
             }
             if (modelButton == null)
                 AddControls(tile);
-            RefreshControls();
+            var anyKit = AllKinds.Any(HasKit);
+            RefreshControls(anyKit);
             Report(tile, pictures);
 
             if (!look.CardKits3D || studio.State != KitStudio.Stage.Ready)
@@ -141,7 +142,7 @@ namespace FMActionLink.Kits
             // Once every picture is placed, the layout retries start again from zero.
             if (!waiting)
                 layoutRetries = 0;
-            if (!AllKinds.Any(HasKit))
+            if (!anyKit)
                 GameKits.Diagnose(club);
         }
 
@@ -171,7 +172,7 @@ namespace FMActionLink.Kits
             var shown = pictures.Where(p => p != null).ToList();
             var title = shown.Count > 0 ? CardTitle(tile, shown)?.TryCast<TextElement>()?.text : null;
             var kits = Kinds.Select(kind =>
-                kind + " " + (KitIndex.Find(club, kind) != null ? "file" : GameKits.Has(club, kind) ? "game" : "none"));
+                kind + " " + (!HasKit(kind) ? "none" : IsOfficialKit(kind) ? "game" : "file"));
             var report = $"[Kits] card: club {club} '{title}': {string.Join(", ", kits)}";
             if (report == lastReport)
                 return;
@@ -239,10 +240,10 @@ namespace FMActionLink.Kits
             tile.hierarchy.Add(noticeLabel);
         }
 
-        private void RefreshControls()
+        private void RefreshControls(bool anyKit)
         {
             if (openButton != null)
-                openButton.style.display = AllKinds.Any(HasKit) ? DisplayStyle.Flex : DisplayStyle.None;
+                openButton.style.display = anyKit ? DisplayStyle.Flex : DisplayStyle.None;
             if (officialBadge != null)
             {
                 officialBadge.style.display = IsOfficialKit(Kinds[0]) ? DisplayStyle.Flex : DisplayStyle.None;
