@@ -1,6 +1,7 @@
 // Stand-in for the Il2CppSystem types (the game's own copy of the .NET base types): not the real ones.
 using System;
 using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -69,7 +70,7 @@ namespace Il2CppSystem
         private static unsafe IntPtr Box(IntPtr data, int length)
         {
             var memory = Marshal.AllocHGlobal(4 * IntPtr.Size);
-            var fields = (IntPtr*)(memory + 2 * IntPtr.Size);
+            var fields = (IntPtr*)IL2CPP.il2cpp_object_unbox(memory);
             fields[0] = data;
             fields[1] = new IntPtr(length);
             return memory;
@@ -83,8 +84,8 @@ namespace Il2CppSystem
         }
 
         public override unsafe string ToString() => typeof(T) == typeof(char)
-            ? Read(Pointer + 2 * IntPtr.Size)
-            : $"ReadOnlySpan<{typeof(T).Name}>[{(int)((IntPtr*)(Pointer + 2 * IntPtr.Size))[1]}]";
+            ? Read(IL2CPP.il2cpp_object_unbox(Pointer))
+            : $"ReadOnlySpan<{typeof(T).Name}>[{(int)((IntPtr*)IL2CPP.il2cpp_object_unbox(Pointer))[1]}]";
     }
 
     public static class MemoryExtensions

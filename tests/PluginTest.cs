@@ -59,12 +59,13 @@ public abstract class PluginTest : IDisposable
     protected static Button ButtonIn(VisualElement tile, int index) =>
         Enumerable.Range(0, tile.hierarchy.childCount).Select(tile.hierarchy.ElementAt).OfType<Button>().ElementAt(index);
 
-    /// <summary>A licensed kit the game holds for the club.</summary>
-    protected static void GameKit(long club, FM.Graphics.GraphicsUtils.KitType type, Texture2D texture)
+    /// <summary>A licensed kit the game holds for the club; its resource id.</summary>
+    protected static string GameKit(long club, FM.Graphics.GraphicsUtils.KitType type, Texture2D texture)
     {
         KitCreator.KitMaterials.Licensed.Add((club, type));
         KitCreator.KitMaterials.TryGetLicensedKitTextureResourceID(club, type, out var id);
         ResourcesSubsystem.Assets[id] = texture;
+        return id;
     }
 
     /// <summary>The game's data: a panel whose argument is the club, a node named Club holding it,

@@ -142,9 +142,7 @@ public class RuleTests : PluginTest
     public void Game_kits_that_never_load_or_load_empty_are_given_up_and_a_club_without_kits_is_diagnosed()
     {
         GameKit(20601, FM.Graphics.GraphicsUtils.KitType.HOME, null);
-        GameKit(20601, FM.Graphics.GraphicsUtils.KitType.AWAY, new Texture2D(2, 2));
-        FM.Graphics.CharacterBuilder.KitCreator.KitMaterials.TryGetLicensedKitTextureResourceID(20601, FM.Graphics.GraphicsUtils.KitType.AWAY, out var away);
-        ResourcesSubsystem.HeldBack.Add(away);
+        ResourcesSubsystem.HeldBack.Add(GameKit(20601, FM.Graphics.GraphicsUtils.KitType.AWAY, new Texture2D(2, 2)));
         Host.Load();
         Host.ShowCard(20602);
         Assert.Null(GameKits.Get(20601, "home"));
