@@ -249,6 +249,7 @@ namespace FMActionLink.Kits
                 officialBadge.style.display = IsOfficialKit(Kinds[0]) ? DisplayStyle.Flex : DisplayStyle.None;
                 OfficialBadge.Refresh(officialBadge);
             }
+            RefreshModelText();
         }
 
         private void RemoveControls()

@@ -165,7 +165,7 @@ public class JobTests : PluginTest
     public void Look_settings_reach_the_studio_and_the_card_within_a_second()
     {
         Host.WriteKits("pack", 10001, "home");
-        var (_, _, pictures) = Card(10001);
+        var (_, tile, pictures) = Card(10001);
         Assert.True(RunUntil(() => pictures[0].image is RenderTexture));
         File.WriteAllText(LookFile, "userKitBrightness=0.5\nkitBrightness=bright\nlightPreset=night\ncardSpin=true\ncardSpinSeconds=4\n");
         var kit = Resources.FindObjectsOfTypeAll(Il2CppType.Of<Material>()).Last(m => m.name == "ActionLink kit").TryCast<Material>();
@@ -175,8 +175,14 @@ public class JobTests : PluginTest
         var turn = Quaternion.Euler(0, 360f * (UnityEngine.Time.unscaledTime % 4f) / 4f, 0);
         var pivot = Named<Transform>("shirt pivot").localRotation;
         Assert.Equal(turn.y, pivot.y, 3);
-        File.WriteAllText(LookFile, "cardKits3D=false\n");
+        File.WriteAllText(LookFile, "cardKits3D=false\ncardModel=mannequin\n");
         Assert.True(RunUntil(() => pictures[0].image.name == "game kit Home", 1.2f));
+        var model = ButtonIn(tile, 1);
+        Assert.True(RunUntil(() => model.text == "Mannequin", 1.6f));
+        File.WriteAllText(LookFile, "cardKits3D=false\ncardModel=original\n");
+        Assert.True(RunUntil(() => model.text == "Original", 1.6f));
+        model.Click();
+        Assert.Equal(("eKit", "cardModel=ekit"), (model.text, File.ReadAllLines(LookFile)[^1]));
     }
 
     internal static T Named<T>(string name) where T : Component =>
