@@ -223,7 +223,6 @@ namespace FMActionLink.Kits
             modelButton.style.backgroundColor = ButtonIdle;
             modelButton.clicked += DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(NextCardModel));
             tile.hierarchy.Add(modelButton);
-            RefreshModelText();
 
             officialBadge = OfficialBadge.Create(Texts.Current.OfficialKit, CardBadgeScale);
             officialBadge.style.position = Position.Absolute;
