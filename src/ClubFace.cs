@@ -104,12 +104,12 @@ static class ClubFace
 			{
 				KitsPlugin.Logger.LogWarning(
 					$"[Kits] face of club {r.Club}: stopped at the {r.Step} step after {GiveUpAfterSeconds} s");
-				// In the Ids step, the choice is made from the ids received so far. Otherwise the
-				// captain id is kept if one came; with none, the club becomes unknown.
-				if (r.Step == Step.Ids)
+				// In the Ids step, the choice is made from the ids received so far, if any came.
+				// Otherwise the captain id is kept if one came; with none, the club becomes unknown.
+				if (r.Step == Step.Ids && r.Ids.Count > 0)
 					Choose(r);
 				else
-					Finish(r, r.Captain);
+					Finish(r, r.Step == Step.Ids ? null : r.Captain);
 			}
 		}
 		catch (Exception e)

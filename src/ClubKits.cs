@@ -678,8 +678,8 @@ namespace FMActionLink.Kits
                 if (HasClass(tile, TileClass))
                     break;
             }
-            // This is reached when the parent chain ends before a tile is found.
-            if (tile == null)
+            // This is reached when the parent chain ends, or the levels run out, before a tile is found.
+            if (tile == null || !HasClass(tile, TileClass))
                 return (null, null);
 
             // The first item returned is the tile, not the "kits" box.

@@ -481,13 +481,16 @@ namespace FMActionLink.Kits
             // Unity's null check also catches a cached texture that has been destroyed. That
             // texture is then loaded again.
             if (kitTextures.TryGetValue(key, out Texture2D cached) && cached != null) return cached;
+            byte[] bytes;
+            try { bytes = File.ReadAllBytes(file); } catch { return null; }
 
             // The 2x2 size is only a start, because LoadImage resizes the texture to the image.
             // The texture has mipmaps and 4x anisotropic filtering for the sloping shirt surfaces.
             var texture = new Texture2D(2, 2, UnityEngine.TextureFormat.RGBA32, true) { name = Path.GetFileName(file), anisoLevel = 4 };
-            if (!UnityEngine.ImageConversion.LoadImage(texture, File.ReadAllBytes(file)))
+            if (!UnityEngine.ImageConversion.LoadImage(texture, bytes))
             {
                 KitsPlugin.Logger.LogWarning("[Kits] not an image: " + file);
+                UnityEngine.Object.Destroy(texture);
                 return null;
             }
             // Keeps the texture alive through unused-asset sweeps until ForgetTexturesExcept

@@ -70,6 +70,14 @@ public class JobTests : PluginTest
         tile.style.display = DisplayStyle.None;
         Assert.True(RunUntil(() => pictures[0].image.name == "game kit Home" && pictures[1].image.name == "game kit Away"));
         Assert.False(RenderTextures.IsAlive(home));
+        // A kits box with no tile within ten levels above it is no card.
+        var (_, other, second) = Host.ShowCard(4001);
+        other.ClearClassList();
+        var wrapper = other;
+        for (var level = 0; level < 10; level++) wrapper = Host.Add(wrapper, new VisualElement(), other.layout);
+        wrapper.hierarchy.Add(second[0].hierarchy.parent.hierarchy.parent);
+        RunUntil(() => false, 1f);
+        Assert.Equal("game kit Home", second[0].image.name);
     }
 
     [Fact]
