@@ -65,14 +65,12 @@ namespace FMActionLink.Kits
         private static readonly string[] Kinds = { "home", "away", "third" };
 
         private static readonly string[] AllKinds = { "home", "away", "third", "gk_home", "gk_away", "gk_third" };
-        private
-            const float StartAfterSeconds = 5.0f,
+        private const float StartAfterSeconds = 5.0f,
             SwayDegrees = 25f,
             SwaySeconds = 6f;
 
         /// Pictures go to textures at least this long on their longer side.
-        private
-            const int LongestSide = 320;
+        private const int SmallestSide = 320;
 
         /// The texture's longer side asks for twice the room the picture is laid out at.
         private const float PixelsPerLayoutUnit = 2.0f;
@@ -84,8 +82,7 @@ namespace FMActionLink.Kits
         /// Steps from the children we measured up to the card, to the tile.
         private const int MaxLevelsUp = 10;
 
-        private
-            const float MinPictureSide = 30f;       // a shirt picture is tens of units square
+        private const float MinPictureSide = 30f;       // a shirt picture is tens of units square
 
         private const float CardBadgeScale = 1.2f;
 
@@ -159,8 +156,7 @@ namespace FMActionLink.Kits
         private int kitIndexRevision;
         private float nextLookCheck;
 
-        private
-            const float ModelButtonHeight = 18f;
+        private const float ModelButtonHeight = 18f;
 
         private const float OpenButtonSize = 24f;
 
@@ -638,7 +634,7 @@ namespace FMActionLink.Kits
             foreach (var e in Descendants(root))
             {
                 // An element named "kits" counts only if it has a direct child named "Home".
-                if (e.name == KitsBoxName && GameUi_HasChildNamed(e, SlotNames[0]))
+                if (e.name == KitsBoxName && HasChildNamed(e, SlotNames[0]))
                 {
                     box = e;
                     break;
@@ -696,7 +692,7 @@ namespace FMActionLink.Kits
             return null;
         }
 
-        private static bool GameUi_HasChildNamed(VisualElement e, string name)
+        private static bool HasChildNamed(VisualElement e, string name)
         {
             for (int i = 0; i < e.hierarchy.childCount; i++)
             {
@@ -736,7 +732,7 @@ namespace FMActionLink.Kits
             // raised to 320, so the scale is 2.667 and the texture is 267x320. A 600x400 picture
             // gives 1200, cut to 1024, so the texture is 1024x683. A zero-sized rectangle would
             // divide by zero here, so this expects a measured picture.
-            var scale = Mathf.Clamp(longer * PixelsPerLayoutUnit, LongestSide, LargestSide) / longer;
+            var scale = Mathf.Clamp(longer * PixelsPerLayoutUnit, SmallestSide, LargestSide) / longer;
             var width = Mathf.Max(1, Mathf.RoundToInt(r.width * scale));
             var height = Mathf.Max(1, Mathf.RoundToInt(r.height * scale));
             var texture = new RenderTexture(width, height, 24) { antiAliasing = 4 };
