@@ -213,7 +213,7 @@ namespace FMActionLink.Kits
             openButton.clicked += DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(OpenViewer));
             tile.hierarchy.Add(openButton);
 
-            modelButton = new Button { tooltip = Texts.ModelWords.Item1 };
+            modelButton = new Button { tooltip = Texts.ModelWords.CardTooltip };
             modelButton.ClearClassList();
             modelButton.style.position = Position.Absolute;
             modelButton.style.top = 4;

@@ -334,8 +334,8 @@ namespace FMActionLink.Kits
             // Any model other than these two shows "eKit".
             var text = look.CardModel switch
             {
-                CardModel.Original => words.Item4,
-                CardModel.Mannequin => words.Item2,
+                CardModel.Original => words.Original,
+                CardModel.Mannequin => words.Mannequin,
                 _ => "eKit"
             };
             if (modelButton.text != text)

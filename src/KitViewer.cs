@@ -110,7 +110,7 @@ internal sealed class KitViewer
         name.style.flexGrow = 1;
         head.hierarchy.Add(name);
         modelButton = PlainButton(ModelName(), 12);
-        modelButton.tooltip = Texts.ModelWords.Item3;
+        modelButton.tooltip = Texts.ModelWords.ViewerTooltip;
         modelButton.style.backgroundColor = TabHover;
         modelButton.style.paddingLeft = modelButton.style.paddingRight = 10;
         modelButton.style.paddingTop = modelButton.style.paddingBottom = 4;
@@ -220,7 +220,7 @@ internal sealed class KitViewer
         KitsPlugin.Logger.LogInfo($"[Kits] full view lighting: {studio.ViewerLighting}");
     }
 
-    private string ModelName() => studio.ViewerOriginal ? Texts.ModelWords.Item4 : "eKit";
+    private string ModelName() => studio.ViewerOriginal ? Texts.ModelWords.Original : "eKit";
 
     private string LightName()
     {

@@ -71,7 +71,7 @@ namespace FMActionLink.Kits
 
         /// <summary>The card's model button tooltip, the mannequin's name, the viewer's model button
         /// tooltip and the original model's name.</summary>
-        public static (string, string, string, string) ModelWords
+        public static (string CardTooltip, string Mannequin, string ViewerTooltip, string Original) ModelWords
         {
             get
             {
