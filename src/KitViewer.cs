@@ -163,9 +163,7 @@ internal sealed class KitViewer
             tab.style.paddingTop = tab.style.paddingBottom = 5;
             tab.style.marginLeft = tab.style.marginRight = tab.style.marginTop = 3;
             Round(tab, 6);
-            var capturedKind = tabKind;
-            var capturedView = tabView;
-            tab.clicked += Support(() => Select(capturedKind, capturedView));
+            tab.clicked += Support(() => Select(tabKind, tabView));
             strip.hierarchy.Add(tab);
             tabs.Add((tab, tabKind, tabView));
         }
