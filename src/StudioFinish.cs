@@ -16,9 +16,9 @@ internal static class StudioFinish
 
     public static void Prepare()
     {
-        var o = Path.Combine(Folder, MannequinShirtFile);
+        var path = Path.Combine(Folder, MannequinShirtFile);
         // Parsing the text file is pure managed work, so it runs off the main thread and is picked up by the first call to MannequinShirt.
-        shirtParse = Task.Run(() => ObjData.Read(o));
+        shirtParse = Task.Run(() => ObjData.Read(path));
     }
 
     /// <summary>The fold shading applied to a kit's colour, cached per source texture and set. Returns the kit itself where the set has no shading map or the bake fails.</summary>
@@ -40,7 +40,7 @@ internal static class StudioFinish
             // insertion order, not recent use.
             while (baked.Count > MaxBaked)
             {
-                if (baked[0].Item3 != null) UnityEngine.Object.Destroy(baked[0].Item3);
+                if (baked[0].Shaded != null) UnityEngine.Object.Destroy(baked[0].Shaded);
                 baked.RemoveAt(0);
             }
             KitsPlugin.Logger.LogInfo($"[Kits] fabric shading on '{kit.name}' ({set}) in {time.ElapsedMilliseconds} ms");
@@ -59,9 +59,9 @@ internal static class StudioFinish
         // The list is walked backwards so that RemoveAt does not skip the entry after a removed
         // one.
         for (var k = baked.Count - 1; k >= 0; k--)
-            if (baked[k].Item1 == null || !keep.Any(c => c != null && c.Pointer == baked[k].Item1.Pointer))
+            if (baked[k].Source == null || !keep.Any(c => c != null && c.Pointer == baked[k].Source.Pointer))
             {
-                if (baked[k].Item3 != null) UnityEngine.Object.Destroy(baked[k].Item3);
+                if (baked[k].Shaded != null) UnityEngine.Object.Destroy(baked[k].Shaded);
                 baked.RemoveAt(k);
             }
     }
