@@ -147,21 +147,21 @@ internal static class PlayerHeads
     {
         PlayerHead head = new() { Id = id };
 
-        string Path2(string name) => Path.Combine(layout.Folder, name);
-        (Mesh face, Vector3 faceBone) = ReadHead(Path2(id + ".skin"));
+        string InFolder(string name) => Path.Combine(layout.Folder, name);
+        (Mesh face, Vector3 faceBone) = ReadHead(InFolder(id + ".skin"));
         head.Face = face;
-        head.FaceTexture = ReadTexture(Path2(id + ".png"));
+        head.FaceTexture = ReadTexture(InFolder(id + ".png"));
         head.Skin = SkinTone(head.FaceTexture);
 
-        Dictionary<string, string> config = ReadConfig(Path2(id + layout.ConfigExtension));
-        string skin = Path2(id + "_hair.skin");
+        Dictionary<string, string> config = ReadConfig(InFolder(id + layout.ConfigExtension));
+        string skin = InFolder(id + "_hair.skin");
         // Hair needs both the mesh and its texture. The colour is optional and needs a valid HTML
         // colour string.
-        if (File.Exists(skin) && File.Exists(Path2(id + layout.HairTexture)))
+        if (File.Exists(skin) && File.Exists(InFolder(id + layout.HairTexture)))
         {
             // Hair is moved by the face's bone offset so it sits on the head.
             head.Hair = ReadSimple(skin, faceBone, "hair " + id);
-            head.HairTexture = ReadTexture(Path2(id + layout.HairTexture));
+            head.HairTexture = ReadTexture(InFolder(id + layout.HairTexture));
             if (config.TryGetValue("hair_color", out string? hex)
                 && ColorUtility.TryParseHtmlString(hex, out Color colour))
             {
@@ -171,13 +171,13 @@ internal static class PlayerHeads
 
         if (EyeFolder(layout.Folder) is string eyeFolder)
         {
-            string Path3(string name) => Path.Combine(eyeFolder, name);
+            string InEyeFolder(string name) => Path.Combine(eyeFolder, name);
             // Eyes are only attached when both positions are configured.
             if (config.TryGetValue("eye_l", out string? l) && config.TryGetValue("eye_r", out string? r))
             {
                 // Every head carries the same pair of eyes: loaded once, shared
-                sharedEye ??= ReadSimple(Path3("_eye.bin"), Vector3.zero, "eye");
-                sharedEyeTexture ??= ReadTexture(Path3("_eye.png"));
+                sharedEye ??= ReadSimple(InEyeFolder("_eye.bin"), Vector3.zero, "eye");
+                sharedEyeTexture ??= ReadTexture(InEyeFolder("_eye.png"));
                 head.Eye = sharedEye;
                 head.EyeTexture = sharedEyeTexture;
                 // Eye positions in the config are relative to the bone, so they get the same
