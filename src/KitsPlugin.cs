@@ -152,12 +152,12 @@ namespace FMActionLink.Kits
         // the format is fixed.
         private static Dictionary<(long Club, string Kind), string> Read(string config)
         {
-            var m2 = new Dictionary<(long, string), string>();
+            var declared = new Dictionary<(long, string), string>();
             string text;
             // An unreadable file counts as declaring nothing, so in Refresh its earlier entries
             // are dropped.
             try { text = File.ReadAllText(config); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return m2; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return declared; }
             foreach (Match m in Record.Matches(text))
             {
                 var file = Path.Combine(Path.GetDirectoryName(config),
@@ -166,9 +166,9 @@ namespace FMActionLink.Kits
                 // Records whose picture is missing, or whose club number does not fit a long, are
                 // skipped; a later record for the same key replaces an earlier one.
                 if (File.Exists(file) && long.TryParse(m.Groups[2].Value, out club))
-                    m2[(club, m.Groups[3].Value.ToLowerInvariant())] = file;
+                    declared[(club, m.Groups[3].Value.ToLowerInvariant())] = file;
             }
-            return m2;
+            return declared;
         }
 
         /// <summary>
