@@ -72,7 +72,7 @@ internal static class LiveConsole
             {
                 // Unbind takes the key by ref, so a local copy is passed.
                 var k = w.Key;
-                ((Bindings?)GameSubsystems.Get<BindingSubsystem>())?.Unbind(ref k, w.Callback);
+                GameSubsystems.Get<BindingSubsystem>()?.Unbind(ref k, w.Callback);
                 // The callback is handed over for delayed release rather than dropped at once.
                 NativeBindings.Forget(w.Callback);
             }
@@ -93,7 +93,7 @@ internal static class LiveConsole
         foreach (var o in ownNodes.Where(o => Time.unscaledTime > o.Until).ToList())
         {
             ownNodes.Remove(o);
-            try { var k = o.Key; ((Bindings?)GameSubsystems.Get<BindingSubsystem>())?.Remove(ref k); }
+            try { var k = o.Key; GameSubsystems.Get<BindingSubsystem>()?.Remove(ref k); }
             catch { }
         }
 
@@ -139,7 +139,7 @@ internal static class LiveConsole
                 // "tree Club 2" dumps up to five nodes whose path contains Club, two levels deep.
                 // The default depth is 3.
                 var treeDepth = parts.Length > 2 && int.TryParse(parts[2], out var td) ? td : 3;
-                foreach (var (node, path) in Nodes(bindings, _ => true).Where(x => x.Item2.Contains(parts[1])).Take(5))
+                foreach (var (node, path) in Nodes(bindings, _ => true).Where(x => x.Path.Contains(parts[1])).Take(5))
                     Dump(bindings, node, path, treeDepth);
                 break;
 
@@ -148,11 +148,11 @@ internal static class LiveConsole
                 // The rest of the line is a path relative to the first matching node; without it
                 // the node itself is bound.
                 var needle = parts.Length > 2 ? parts[2] : "";
-                var node = Nodes(bindings, _ => true).FirstOrDefault(x => x.Item2.Contains(parts[1]));
-                if (node.Item1 == null) { Say("no node matches"); return; }
-                Bindings.ValueChangedCallback cb = Watcher(node.Item2 + " + " + needle);
-                Bindings.Key key = new(NativeBindings.Bind((Bindings)bindings, node.Item1.Key.m_key, needle, cb));
-                Say("bound at " + ((Bindings)bindings).GetPathDebug(ref key));
+                var match = Nodes(bindings, _ => true).FirstOrDefault(x => x.Path.Contains(parts[1]));
+                if (match.Node == null) { Say("no node matches"); return; }
+                Bindings.ValueChangedCallback cb = Watcher(match.Path + " + " + needle);
+                Bindings.Key key = new(NativeBindings.Bind(bindings, match.Node.Key.m_key, needle, cb));
+                Say("bound at " + bindings.GetPathDebug(ref key));
                 watches.Add((key, cb, Time.unscaledTime + 15f));
                 break;
             }
@@ -160,8 +160,8 @@ internal static class LiveConsole
             case "bindabs":
             {
                 Bindings.ValueChangedCallback cb = Watcher(parts[1]);
-                Bindings.Key key = new(NativeBindings.Bind((Bindings)bindings, parts[1], cb));
-                Say("bound at " + ((Bindings)bindings).GetPathDebug(ref key));
+                Bindings.Key key = new(NativeBindings.Bind(bindings, parts[1], cb));
+                Say("bound at " + bindings.GetPathDebug(ref key));
                 watches.Add((key, cb, Time.unscaledTime + 15f));
                 break;
             }
@@ -171,14 +171,14 @@ internal static class LiveConsole
             {
                 // `peruid`: bind the list itself and, once it holds items, give each of the first few its own node and watch its UniqueId.
                 var rest = parts.Length > 2 ? parts[2] : "";
-                var q = rest.Split(' ');
+                var words = rest.Split(' ');
                 // The first word after the node filter is the relative path to bind. For peruid,
                 // the second word is how many items to copy.
-                var limit = q[0];
-                var howMany = q.Length > 1 && int.TryParse(q[1], out var given) ? given : 3;
+                var relative = words[0];
+                var howMany = words.Length > 1 && int.TryParse(words[1], out var given) ? given : 3;
                 var perUid = parts[0] == "peruid";
-                var node = Nodes(bindings, _ => true).Where(x => x.Item2.Contains(parts[1])).FirstOrDefault();
-                if (node.Item1 == null) { Say("no node matches"); return; }
+                var match = Nodes(bindings, _ => true).Where(x => x.Path.Contains(parts[1])).FirstOrDefault();
+                if (match.Node == null) { Say("no node matches"); return; }
                 var done = false;
                 Bindings.ValueChangedCallback cb = new Action<Bindings.Key, TypedValue>((_, value) =>
                 {
@@ -203,10 +203,10 @@ internal static class LiveConsole
                     }
                     catch (Exception ex) { Say("  list: " + ex.GetType().Name + ": " + ex.Message); }
                 });
-                Bindings.Key key = new(NativeBindings.Bind((Bindings)bindings, node.Item1.Key.m_key, limit, cb));
+                Bindings.Key key = new(NativeBindings.Bind(bindings, match.Node.Key.m_key, relative, cb));
                 // The watch expires after 15 seconds whether or not a list ever arrived.
                 watches.Add((key, cb, Time.unscaledTime + 15f));
-                Say("bound at " + ((Bindings)bindings).GetPathDebug(ref key));
+                Say("bound at " + bindings.GetPathDebug(ref key));
                 break;
             }
 
@@ -224,10 +224,10 @@ internal static class LiveConsole
     /// <summary>A list item copied into its own node, its UniqueId watched for a while.</summary>
     static void PerUid(BindingSubsystem bindings, string path, TypedValue item)
     {
-        Bindings.Key update = new(NativeBindings.Set(bindings, path, item));
-        ownNodes.Add((update, Time.unscaledTime + 15f));
+        Bindings.Key created = new(NativeBindings.Set(bindings, path, item));
+        ownNodes.Add((created, Time.unscaledTime + 15f));
         Bindings.ValueChangedCallback cb = Watcher(path + ".UniqueId");
-        Bindings.Key key = new(NativeBindings.Bind((Bindings)bindings, path + ".UniqueId", cb));
+        Bindings.Key key = new(NativeBindings.Bind(bindings, path + ".UniqueId", cb));
         watches.Add((key, cb, Time.unscaledTime + 15f));
     }
 
@@ -273,10 +273,10 @@ internal static class LiveConsole
     }
 
     /// <summary>Depth-first over the live tree.</summary>
-    static IEnumerable<(IReadOnlyNode, string)> Nodes(BindingSubsystem bindings, Func<IReadOnlyNode, bool> accept)
+    static IEnumerable<(IReadOnlyNode Node, string Path)> Nodes(BindingSubsystem bindings, Func<IReadOnlyNode, bool> accept)
     {
         var stack = new Stack<(IReadOnlyNode, string, int)>();
-        stack.Push((((Bindings)bindings).RootNode, "", 0));
+        stack.Push((bindings.RootNode, "", 0));
         var visited = 0;
         // The walk stops after 50000 nodes and 40 levels. The iterator is lazy, so Take ends it
         // early.
