@@ -350,10 +350,10 @@ static class ClubFace
 	/// <summary>
 	/// The data nodes named "Club" that hold the given club, with their paths, found by walking the tree from the root node.
 	/// </summary>
-	static List<(IReadOnlyNode, string)> NodesHolding(BindingSubsystem bindings, TypedValue club)
+	static List<(IReadOnlyNode Node, string Path)> NodesHolding(BindingSubsystem bindings, TypedValue club)
 	{
 		var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-		var found = new List<(IReadOnlyNode, string)>();
+		var found = new List<(IReadOnlyNode Node, string Path)>();
 		var stack = new Stack<(IReadOnlyNode, int)>();
 		stack.Push((bindings.RootNode, 0));
 
@@ -383,9 +383,9 @@ static class ClubFace
 
 		// Paths starting with IGE are left out; site-variables paths come first, then the shorter ones.
 		return found
-			.Where(f => !f.Item2.StartsWith("IGE", StringComparison.Ordinal))
-			.OrderByDescending(f => f.Item2.Contains("site-variables", StringComparison.OrdinalIgnoreCase))
-			.ThenBy(f => f.Item2.Length)
+			.Where(f => !f.Path.StartsWith("IGE", StringComparison.Ordinal))
+			.OrderByDescending(f => f.Path.Contains("site-variables", StringComparison.OrdinalIgnoreCase))
+			.ThenBy(f => f.Path.Length)
 			.ToList();
 	}
 
