@@ -50,31 +50,31 @@ namespace FMActionLink.Kits
             Vector2 At(float x, float y) => new Vector2(r.x + x * k, r.y + y * k);
             // Shirt point (x, y) becomes box point (1.9 + 0.84x, 0.84y). For example, (13.6, 21)
             // becomes (13.324, 17.64).
-            Vector2 S(float x, float y) => At(ShirtOffsetX + x * ShirtScale, y * ShirtScale);
+            Vector2 OnShirt(float x, float y) => At(ShirtOffsetX + x * ShirtScale, y * ShirtScale);
 
             // Painted back to front: shadow, base, collar inside, then the back, side and front
             // panels, then the details on top.
             Ellipse(p, At(11.8f, 21.6f), 8.2f * k, 1.7f * k, BaseShadow);
             Ellipse(p, At(11.8f, 21.2f), 8.2f * k, 1.7f * k, Back);
-            Shape(p, S, Inside, false, "M 6.3 4.3 C 7.7 3.4 11.2 3.5 12.8 4.7 C 12 5.9 10.9 6.6 9.6 6.6 C 8.3 6.6 7.3 6 6.3 4.3 Z");
+            Shape(p, OnShirt, Inside, false, "M 6.3 4.3 C 7.7 3.4 11.2 3.5 12.8 4.7 C 12 5.9 10.9 6.6 9.6 6.6 C 8.3 6.6 7.3 6 6.3 4.3 Z");
 
-            Shape(p, S, Back, true, "M 12.8 4.7 L 16.3 5.5 L 19.7 7.9 L 21.2 11 L 18.9 12 L 17.3 10.3 L 13.6 9.2 Z");
-            Shape(p, S, Side, true,
+            Shape(p, OnShirt, Back, true, "M 12.8 4.7 L 16.3 5.5 L 19.7 7.9 L 21.2 11 L 18.9 12 L 17.3 10.3 L 13.6 9.2 Z");
+            Shape(p, OnShirt, Side, true,
                 "M 13.6 9.2 L 17.3 10.3 L 17.6 20 L 13.6 21 Z");
-            Shape(p, S, Front, true,
+            Shape(p, OnShirt, Front, true,
                 "M 6.3 4.3 C 7.3 6 8.3 6.6 9.6 6.6 C 10.9 6.6 12 5.9 12.8 4.7 L 13.6 9.2 L 13.6 21 L 6.2 20.6 L 5.9 10 L 4.4 11 L 2.1 9.7 L 3.3 6.3 Z");
 
-            Shape(p, S, Shine, false, "M 8.4 8.3 L 9.3 8.35 L 9.1 19.8 L 8.2 19.75 Z");
-            Shape(p, S, Side, false, "M 2.1 9.7 L 4.4 11 L 4.75 10.2 L 2.45 8.9 Z");
-            Shape(p, S, Inside, false, "M 21.2 11 L 18.9 12 L 18.55 11.2 L 20.85 10.25 Z");
-            Shape(p, S, Back, false, "M 6.2 19.7 L 13.6 20.1 L 13.6 21 L 6.2 20.6 Z");
-            Shape(p, S, Inside, false, "M 13.6 20.1 L 17.6 19.2 L 17.6 20 L 13.6 21 Z");
+            Shape(p, OnShirt, Shine, false, "M 8.4 8.3 L 9.3 8.35 L 9.1 19.8 L 8.2 19.75 Z");
+            Shape(p, OnShirt, Side, false, "M 2.1 9.7 L 4.4 11 L 4.75 10.2 L 2.45 8.9 Z");
+            Shape(p, OnShirt, Inside, false, "M 21.2 11 L 18.9 12 L 18.55 11.2 L 20.85 10.25 Z");
+            Shape(p, OnShirt, Back, false, "M 6.2 19.7 L 13.6 20.1 L 13.6 21 L 6.2 20.6 Z");
+            Shape(p, OnShirt, Inside, false, "M 13.6 20.1 L 17.6 19.2 L 17.6 20 L 13.6 21 Z");
 
             // Neckline stroke.
             p.strokeColor = Side;
             p.lineWidth = 0.756f * k;
             p.BeginPath();
-            Trace(p, S, "M 6.3 4.3 C 7.3 6 8.3 6.6 9.6 6.6 C 10.9 6.6 12 5.9 12.8 4.7");
+            Trace(p, OnShirt, "M 6.3 4.3 C 7.3 6 8.3 6.6 9.6 6.6 C 10.9 6.6 12 5.9 12.8 4.7");
             p.Stroke();
         }
 
