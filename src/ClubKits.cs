@@ -104,7 +104,7 @@ namespace FMActionLink.Kits
         }
         private long gameImagesClub = -1;
 
-        /// <summary>True when the element, or any of its ancestors, is not drawn.</summary>
+        /// <summary>True when the element and every one of its ancestors are drawn.</summary>
         private static bool IsShown(VisualElement e)
         {
             if (e.panel == null)
